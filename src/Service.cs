@@ -115,7 +115,7 @@ namespace KidGameTimer.Service
                         PipeOptions.None,
                         4096,
                         4096,
-                        security))
+                        Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null))
                     {
                         server.WaitForConnection();
                         using (StreamReader reader = new StreamReader(server, Encoding.UTF8, false, 1024, true))
